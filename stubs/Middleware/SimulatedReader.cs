@@ -57,6 +57,7 @@ namespace com.lanmero.safesign
         {
             Pin = pin;
             Label = "UZI-pas " + uziNumber;
+            var subject = $"CN={holder}, SERIALNUMBER={uziNumber}";
             using (var caKey = RSA.Create(2048))
             {
                 var caRequest = new CertificateRequest("CN=Simulated UZI Test CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
@@ -65,11 +66,11 @@ namespace com.lanmero.safesign
                 {
                     CaCertificate = ca.RawData;
                     _authenticationKey = RSA.Create(2048);
-                    _authenticationCertificate = Issue(ca, $"CN={holder}, SERIALNUMBER={uziNumber}", _authenticationKey, 1);
+                    _authenticationCertificate = Issue(ca, subject, _authenticationKey, 1);
                     if (hasQesKey)
                     {
                         _qesKey = RSA.Create(2048);
-                        _qesCertificate = Issue(ca, $"CN={holder}, SERIALNUMBER={uziNumber}", _qesKey, 2);
+                        _qesCertificate = Issue(ca, subject, _qesKey, 2);
                     }
                 }
             }
