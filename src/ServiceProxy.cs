@@ -377,8 +377,8 @@ namespace Nl.Lanmero.Cid.Sdk.Desktop.Gateway
 
         public override void SubmitBag(Guid sessionId, Guid invocationId, Guid transactionId, SignDataRequestBag signDataRequestBag)
         {
-            // The Authenticatie filter flag selects the QES key below, and then requires a
-            // certificate marked for signing.
+            // The Authenticatie filter flag selects the authentication key below; without it the QES
+            // key signs, which requires a certificate marked for signing.
             var doUseAuthOnlyCertificate = signDataRequestBag.RequestOptions.SignatureOptions.CertificateFilter.CertificateKeyUsageFilter.HasFlag(CertificateKeyUsageFilter.Authenticatie);
 
             if (!_isCardInserted)
@@ -399,7 +399,7 @@ namespace Nl.Lanmero.Cid.Sdk.Desktop.Gateway
                 return;
             }
 
-            if (doUseAuthOnlyCertificate)
+            if (!doUseAuthOnlyCertificate)
             {
                 if (!_secureElement.Certificates.Exists(p => p.KeyUsage == KeyUsage.Sign))
                 {
@@ -420,7 +420,7 @@ namespace Nl.Lanmero.Cid.Sdk.Desktop.Gateway
 
                     _invocationInformation.Initialize("Enabler.PerformCryptoOperation", invocationId);
 
-                    var keyCertType = doUseAuthOnlyCertificate ? KeyCertType.CertKeyQes : KeyCertType.CertKeyAuth;
+                    var keyCertType = doUseAuthOnlyCertificate ? KeyCertType.CertKeyAuth : KeyCertType.CertKeyQes;
                     // An unknown algorithm name throws KeyNotFoundException, which the catch turns
                     // into a signing cancellation.
                     var tokenHashAlgorithm = _hashAlgorithms[signDataRequestBag.HashAlgorithm];
@@ -514,7 +514,7 @@ namespace Nl.Lanmero.Cid.Sdk.Desktop.Gateway
                             var metaData = new Dictionary<string, string>
                             {
                                 { "Label", label },
-                                { "ATR", System.Convert.ToBase64String(_atr) },
+                                { "ATR", _atr == null ? null : System.Convert.ToBase64String(_atr) },
                                 { "IsPersonalized", isPersonalized.ToString() },
                             };
 

@@ -220,7 +220,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SubmitBag_SignsEachDigestWithTheAuthenticationOrQesKey()
+        public void SubmitBag_SignsEachDigestWithTheQesOrAuthenticationKey()
         {
             InsertCard();
             Open();
@@ -230,27 +230,28 @@ namespace Tests
             Sign(Bag("SHA256", 0, digests));
             var signatures = ((SignedDataBag)LastReason("HandleTransactionFinished")).Items;
             Assert.Equal(2, signatures.Count);
-            Assert.All(signatures, s => Assert.True(Verifies(element.Certificates[0], digests[int.Parse(s.Id)], s.Signature)));
+            Assert.All(signatures, s => Assert.True(Verifies(element.Certificates[1], digests[int.Parse(s.Id)], s.Signature)));
 
             Sign(Bag("SHA256", CertificateKeyUsageFilter.Authenticatie, digests[0]));
-            var qesSignature = Assert.Single(((SignedDataBag)LastReason("HandleTransactionFinished")).Items).Signature;
-            Assert.True(Verifies(element.Certificates[1], digests[0], qesSignature));
-            Assert.False(Verifies(element.Certificates[0], digests[0], qesSignature));
+            var authenticationSignature = Assert.Single(((SignedDataBag)LastReason("HandleTransactionFinished")).Items).Signature;
+            Assert.True(Verifies(element.Certificates[0], digests[0], authenticationSignature));
+            Assert.False(Verifies(element.Certificates[1], digests[0], authenticationSignature));
         }
 
         [Fact]
         public void SubmitBag_CancelReasons_AndAWrongPinCodeFailureEndsTheSession()
         {
             var digest = SHA256.HashData(new byte[] { 1 });
+            var authentication = CertificateKeyUsageFilter.Authenticatie;
             InsertCard(hasQesKey: false);
-            Sign(Bag("SHA256", 0, digest));
+            Sign(Bag("SHA256", authentication, digest));
             Open();
-            Sign(Bag("SHA256", 0, digest), Guid.NewGuid());
-            Sign(Bag("SHA256", CertificateKeyUsageFilter.Authenticatie, digest));
-            Sign(Bag("SHA256", 0, digest, new byte[0]));
-            Sign(Bag("MD5", 0, digest));
-            _gateway.WinscardProxy.ResetIccWarm();
+            Sign(Bag("SHA256", authentication, digest), Guid.NewGuid());
             Sign(Bag("SHA256", 0, digest));
+            Sign(Bag("SHA256", authentication, digest, new byte[0]));
+            Sign(Bag("MD5", authentication, digest));
+            _gateway.WinscardProxy.ResetIccWarm();
+            Sign(Bag("SHA256", authentication, digest));
 
             Assert.Equal(new object[]
             {
