@@ -145,9 +145,9 @@ namespace Nl.Lanmero.Cid.Sdk.Desktop.Gateway
 
         private void _enabler_OnCardRemove(object sender)
         {
-            // new Guid() equals Guid.Empty, so the session-closed notice carries an empty
-            // invocation id, while removal below gets a fresh one.
-            var invocationId = new Guid();
+            // The session-closed notice carries an empty invocation id, while removal below gets a
+            // fresh one.
+            var invocationId = Guid.Empty;
 
             _secureElement = null;
             _isCardInserted = false;
@@ -577,8 +577,7 @@ namespace Nl.Lanmero.Cid.Sdk.Desktop.Gateway
             {
             }
 
-            var secureElement = new SecureElement(metaData, certificates);
-            _secureElement = secureElement;
+            _secureElement = new SecureElement(metaData, certificates);
         }
 
         public void Dispose()
